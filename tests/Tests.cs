@@ -9,7 +9,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// One test a job, through the code that the programs run; Unpacking, shortcuts, deletion and
+// One test a job, through the code that the programs run; unpacking, shortcuts, deletion and
 // --self-test need drive letters, "\\" paths or WScript.Shell, which only Windows has.
 public class Tests : IDisposable {
   const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
