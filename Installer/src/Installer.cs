@@ -91,16 +91,14 @@ internal class Installer : Form {
     }
 
     private async void BeginInstall(object sender, EventArgs e) {
-        Process[] processes;
         string target;
         try {
             target = ValidateDirectory(directory.Text);
-            processes = Process.GetProcesses();
-            foreach (var entry in processes) {
+            foreach (var process in Process.GetProcesses()) {
                 var running = false;
                 // Reading MainModule throws for processes we cannot inspect (system or elevated
                 // ones); those are treated as not running rather than blocking the install.
-                try { running = entry.MainModule.FileName.StartsWith(target + "\\", StringComparison.OrdinalIgnoreCase); } catch { }
+                try { running = process.MainModule.FileName.StartsWith(target + "\\", StringComparison.OrdinalIgnoreCase); } catch { }
                 if (running) throw new Exception("请先关闭正在运行的九域邮件工作台，再安装。");
             }
             // A non-empty folder is accepted only if it holds our marker, which lets a reinstall
@@ -162,8 +160,7 @@ internal class Installer : Form {
         Directory.CreateDirectory(Path.GetDirectoryName(shortcut));
         // The shortcut is created through the WScript.Shell COM object via late binding, so no
         // interop assembly is referenced.
-        var shellType = Type.GetTypeFromProgID("WScript.Shell");
-        dynamic shell = Activator.CreateInstance(shellType);
+        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
         dynamic link = shell.CreateShortcut(shortcut);
         link.TargetPath = Path.Combine(target, "九域邮件工作台.exe"); link.WorkingDirectory = target; link.Description = Product; link.Save();
     }
